@@ -60,7 +60,9 @@ namespace Dorvatix.SiteHostUrls
             if (httpContext.Request.Url.Host.Equals(hostName, System.StringComparison.OrdinalIgnoreCase))
             {
                 LanguageBranch requestLanguageBranch = LanguageBranch.Load(urlBuilder.QueryLanguage);
-                bool urlStartsWithLanguage = Regex.IsMatch(httpContext.Request.RawUrl, string.Format("^/{0}/", requestLanguageBranch.CurrentUrlSegment), RegexOptions.IgnoreCase);
+                // Falls back to the raw language code when no language branch loads.
+                string requestUrlSegment = requestLanguageBranch != null ? requestLanguageBranch.CurrentUrlSegment : urlBuilder.QueryLanguage;
+                bool urlStartsWithLanguage = Regex.IsMatch(httpContext.Request.RawUrl, string.Format("^/{0}/", requestUrlSegment), RegexOptions.IgnoreCase);
 
                 string languageSegment = siteHost.GetLanguageSegment();
 
@@ -69,7 +71,7 @@ namespace Dorvatix.SiteHostUrls
                     return;
                 }
 
-                if (("/" + requestLanguageBranch.CurrentUrlSegment).Equals(languageSegment, System.StringComparison.OrdinalIgnoreCase))
+                if (("/" + requestUrlSegment).Equals(languageSegment, System.StringComparison.OrdinalIgnoreCase))
                 {
                     return;
                 }

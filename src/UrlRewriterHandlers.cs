@@ -112,7 +112,7 @@ namespace Dorvatix.SiteHostUrls
                         siteHostMapping.Cast<HostNameElement>()
                             .Where(
                                 host =>
-                                    Regex.IsMatch(host.Name, string.Format("^{0}(?=:|/).*?/{1}", requestHost, currentLanguageUrlSegment), RegexOptions.IgnoreCase))
+                                    Regex.IsMatch(host.Name, string.Format("^{0}(?=:|/).*?/{1}", Regex.Escape(requestHost), currentLanguageUrlSegment), RegexOptions.IgnoreCase))
                             .FirstOrDefault();
 
                     if (subSiteElement != null)
