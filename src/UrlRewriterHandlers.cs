@@ -82,9 +82,9 @@ namespace Dorvatix.SiteHostUrls
                     return;
                 }
 
-                var language1 = LanguageBranch.Load(language);
+                var languageBranch = LanguageBranch.Load(language);
                 // Falls back to the raw language code when no language branch loads.
-                string currentLanguageUrlSegment = language1 != null ? language1.CurrentUrlSegment : language;
+                string currentLanguageUrlSegment = languageBranch != null ? languageBranch.CurrentUrlSegment : language;
 
                 // Remove any language segments since this will be decided by hostname
                 var localeRegex = new Regex(string.Format("^/{0}(?=/|$)", currentLanguageUrlSegment), RegexOptions.IgnoreCase);
@@ -143,11 +143,11 @@ namespace Dorvatix.SiteHostUrls
 
                 Log(Level.Debug, string.Format("Url changed {0} -> {1}", oldUrl, e.Url.ToString()), null);
             }
-            catch (Exception e2)
+            catch (Exception ex)
             {
                 // Errors are logged and not rethrown, so link generation goes on with whatever
                 // changes were made before the failure.
-                Log(Level.Error, "Error occured", e2);
+                Log(Level.Error, "Error occured", ex);
             }
         }
 
